@@ -18,6 +18,10 @@ namespace RFFPlus
         internal static ConfigEntry<float> Cfg_ReflectMulti;            // 反伤倍率
         internal static ConfigEntry<bool>  Cfg_ReflectToDeath;          // 反伤致死
         internal static ConfigEntry<bool>  Cfg_Verbose;                 // 诊断日志
+        internal static ConfigEntry<bool>  Cfg_ClientSelfSuppress;      // 客户端自拦截
+
+        // 重载闸门：命中读取配置与热重载互斥
+        internal static ConfigReloadGate Reload;
 
         // 热重载时间锁
         private static DateTime _lastReloadAt = DateTime.MinValue;
@@ -45,6 +49,11 @@ namespace RFFPlus
                 true,
                 "玩家（含哨戒炮）的子弹不再对玩家造成伤害。任何端装了本插件都对自己的开火生效，主机安装则对全队生效。");
 
+            Cfg_ClientSelfSuppress = Config.Bind("免伤模式 (任何端生效)",
+                "客户端自拦截",
+                true,
+                "非主机时，自己打中队友的子弹在发出前就把伤害清零；关闭则改为在扣血时清零。");
+
             Cfg_ReflectEnabled = Config.Bind("反伤模式 (主机生效)",
                 "启用友伤反伤",
                 true,
@@ -62,6 +71,8 @@ namespace RFFPlus
             Cfg_Verbose = Config.Bind("诊断 (排查用)",
                 "输出诊断日志",
                 false, "记录每次子弹伤害命中的拦截点与处理结论，标记 [RFFPlus][diag]。默认关闭；排查「队友还是掉血」时临时打开。");
+
+            Reload = new ConfigReloadGate(Config);
 
             // Started before patching so a config edit made during startup is not missed.
             StartConfigWatcher();
@@ -117,12 +128,31 @@ namespace RFFPlus
             {
                 // Reload updates the existing ConfigEntry objects in place, so the patches see the
                 // new values on their next hit without being re-bound.
-                Config.Reload();
+                Reload.ReloadNow();
                 Log.LogInfo($"[RFFPlus] 配置已热重载: 免伤={Cfg_IgnoreFriendlyBullets.Value} 反伤={Cfg_ReflectEnabled.Value} (友伤倍率={Cfg_FFMulti.Value} 反伤倍率={Cfg_ReflectMulti.Value} 反伤致死={Cfg_ReflectToDeath.Value})");
             }
             catch (Exception ex)
             {
                 Log.LogWarning($"[RFFPlus] 配置热重载失败: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Reloads now when the file was written after the last reload: an edit that the 300 ms
+        /// debounce dropped, or one that the watcher has not delivered yet.
+        /// </summary>
+        internal static void EnsureConfigFresh()
+        {
+            var reload = Reload;
+            if (reload == null || !reload.IsStale)
+                return;
+            try
+            {
+                reload.ReloadNow();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning($"[RFFPlus] 配置热重载失败: {ex.Message}");
             }
         }
 
@@ -133,6 +163,42 @@ namespace RFFPlus
             // patches are gone.
             _harmony?.UnpatchSelf();
             return true;
+        }
+    }
+
+    // ===== 重载闸门 =====
+    /// <summary>
+    /// Serialises config reloads against snapshot reads, so that a hit never reads half of a
+    /// reload, and remembers the file's write time as of the last reload.
+    /// </summary>
+    internal sealed class ConfigReloadGate
+    {
+        private readonly object _lock = new();
+        private readonly ConfigFile _config;
+        private DateTime _reloadedWriteTime;
+
+        internal ConfigReloadGate(ConfigFile config)
+        {
+            _config = config;
+            _reloadedWriteTime = File.GetLastWriteTimeUtc(config.ConfigFilePath);
+        }
+
+        internal bool IsStale => File.GetLastWriteTimeUtc(_config.ConfigFilePath) != _reloadedWriteTime;
+
+        internal void ReloadNow()
+        {
+            lock (_lock)
+            {
+                // Taken before reading, so a write during the read leaves the gate stale.
+                _reloadedWriteTime = File.GetLastWriteTimeUtc(_config.ConfigFilePath);
+                _config.Reload();
+            }
+        }
+
+        internal T ReadSnapshot<T>(Func<T> build)
+        {
+            lock (_lock)
+                return build();
         }
     }
 }
