@@ -118,9 +118,10 @@ namespace RFFPlus
             // 防抖：编辑器保存可能触发多次事件
             lock (_reloadLock)
             {
-                // Events within 300 ms of the last accepted one are dropped. A save that fires
-                // Changed twice, 50 ms apart, reloads once.
-                if ((DateTime.Now - _lastReloadAt).TotalMilliseconds < 300) return;
+                // Events within 300 ms of the last accepted one are dropped unless the file was
+                // written again since the last reload. A save that fires Changed twice for one
+                // write reloads once; a save in steps reloads at its final write.
+                if ((DateTime.Now - _lastReloadAt).TotalMilliseconds < 300 && !Reload.IsStale) return;
                 _lastReloadAt = DateTime.Now;
             }
 
@@ -189,9 +190,11 @@ namespace RFFPlus
         {
             lock (_lock)
             {
-                // Taken before reading, so a write during the read leaves the gate stale.
-                _reloadedWriteTime = File.GetLastWriteTimeUtc(_config.ConfigFilePath);
+                // Taken before reading, so a write during the read leaves the gate stale; recorded
+                // only after a reload that succeeded, so a failed one leaves it stale too.
+                var writeTime = File.GetLastWriteTimeUtc(_config.ConfigFilePath);
                 _config.Reload();
+                _reloadedWriteTime = writeTime;
             }
         }
 

@@ -206,7 +206,7 @@ namespace RFFPlus
                 if (d.Action == DamageAction.Pass)
                 {
                     Diag.ReceivePass(point, d.Verdict, sentrySource,
-                        okHit: true, dedup: victimResolved);
+                        okHit: okHit, dedup: dedupCollapsed);
                     return HpRewritePlan.None;
                 }
 
