@@ -78,7 +78,7 @@ namespace RFFPlus
         }
 
         /// <summary>A receive hook letting the hit through, before or by the decision.</summary>
-        internal static void ReceivePass(DamagePoint point, string verdict, bool sentry, bool okHit, bool dedup)
+        internal static void ReceivePass(DamagePoint point, string verdict, bool sentry, bool okHit, bool selfHit)
         {
             // okHit is false when no player's damage object stands behind the source: a source
             // that is neither a player nor a sentry, or a sentry with no owner.

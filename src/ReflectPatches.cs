@@ -105,7 +105,7 @@ namespace RFFPlus
                     if (!agentResolved)
                     {
                         Diag.ReceivePass(point, "passthrough:not-player", sessionSource,
-                            okHit: false, dedup: false);
+                            okHit: false, selfHit: false);
                         return HpRewritePlan.None;
                     }
                     playerAgent = rawAgent.TryCast<PlayerAgent>();
@@ -118,7 +118,7 @@ namespace RFFPlus
                 if (playerAgent == null && !sentrySource)
                 {
                     Diag.ReceivePass(point, "passthrough:not-player", sessionSource,
-                        okHit: false, dedup: false);
+                        okHit: false, selfHit: false);
                     return HpRewritePlan.None;
                 }
 
@@ -167,21 +167,21 @@ namespace RFFPlus
 
                 // Self-hit detection: the same native damage object, or else
                 // the same player.
-                bool dedupCollapsed = false;
+                bool selfHit = false;
                 try
                 {
                     // The same native damage object counts as a self-hit. A null source object
                     // against a live victim compares as Different, which gives false here.
-                    dedupCollapsed = HpRewriteScope.CompareNativeIdentity(sourceDamage, victimDamage, out _, out _)
+                    selfHit = HpRewriteScope.CompareNativeIdentity(sourceDamage, victimDamage, out _, out _)
                             == HpRewriteScope.IdentityMatch.Same;
                 }
-                catch { dedupCollapsed = false; }
+                catch { selfHit = false; }
                 // The player comparison runs only when the pointer check did not prove the same
                 // object and the victim is known.
-                if (!dedupCollapsed && victimResolved)
+                if (!selfHit && victimResolved)
                 {
-                    try { dedupCollapsed = SamePlayer(playerAgent, victimPlayer); }
-                    catch { dedupCollapsed = false; }
+                    try { selfHit = SamePlayer(playerAgent, victimPlayer); }
+                    catch { selfHit = false; }
                 }
 
                 DamageConfigSnapshot cfg = Snapshot();
@@ -198,7 +198,7 @@ namespace RFFPlus
                     healthMax,
                     victimResolved,
                     victimDowned,
-                    dedupCollapsed);
+                    selfHit);
 
                 DamageDecision d = DamageResolver.Resolve(in input);
 
@@ -206,7 +206,7 @@ namespace RFFPlus
                 if (d.Action == DamageAction.Pass)
                 {
                     Diag.ReceivePass(point, d.Verdict, sentrySource,
-                        okHit: okHit, dedup: dedupCollapsed);
+                        okHit: okHit, selfHit: selfHit);
                     return HpRewritePlan.None;
                 }
 
