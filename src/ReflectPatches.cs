@@ -336,12 +336,12 @@ namespace RFFPlus
             // wrapper drift.
             try
             {
-                ulong lk = PlayerLookup(a);
-                ulong lt = PlayerLookup(b);
+                ulong lookupA = PlayerLookup(a);
+                ulong lookupB = PlayerLookup(b);
                 // A lookup of 0 means unknown. The pointer comparison is tried only when either
                 // side is unknown.
-                if (lk != 0UL && lt != 0UL)
-                    return lk == lt;
+                if (lookupA != 0UL && lookupB != 0UL)
+                    return lookupA == lookupB;
             }
             catch { /* fall through to pointer identity */ }
             try
